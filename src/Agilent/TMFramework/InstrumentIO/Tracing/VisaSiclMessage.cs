@@ -11,11 +11,13 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
     {
         private string m_messageSource;
         private MessageType m_type;
+        private string m_methodName;
 
-        private VisaSiclMessage(string messageSource, MessageType type)
+        private VisaSiclMessage(string messageSource, MessageType type, string methodName)
         {
             this.m_messageSource = messageSource;
             this.m_type = type;
+            this.m_methodName = methodName;
         }
 
         public string MessageSource
@@ -26,6 +28,14 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
         public MessageType Type
         {
             get { return this.m_type; }
+        }
+
+        /// <summary>
+        /// The event's MethodName, layer:module:function.
+        /// </summary>
+        public override string ToString()
+        {
+            return this.m_methodName;
         }
 
         /// <summary>
@@ -53,13 +63,14 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
                 return null;
             }
 
-            string[] sArray = method.GetAttribute("MethodName").Split(new char[] { ':' }, 3);
+            string methodName = method.GetAttribute("MethodName");
+            string[] sArray = methodName.Split(new char[] { ':' }, 3);
             string type = method.GetAttribute("Type");
             if (sArray.Length != 3 || !Enum.IsDefined(typeof(MessageType), type))
             {
                 return null;
             }
-            return new VisaSiclMessage(sArray[0], (MessageType)Enum.Parse(typeof(MessageType), type));
+            return new VisaSiclMessage(sArray[0], (MessageType)Enum.Parse(typeof(MessageType), type), methodName);
         }
     }
 }
