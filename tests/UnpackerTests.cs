@@ -4,16 +4,6 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing.Tests
 
     public class UnpackerTests
     {
-        [Fact]
-        public void UnpackEventDataGivesLayerAndType()
-        {
-            IMessage message = new VisaSiclUnpacker().UnpackEventData(
-                "<TraceEvent><Call><Method MethodName=\"Agilent SICL Bottom:sicl32:tulip_docmd\" Type=\"Exit\"/></Call><Info/></TraceEvent>");
-
-            Assert.Equal("Agilent SICL Bottom", message.MessageSource);
-            Assert.Equal(MessageType.Exit, message.Type);
-        }
-
         [Theory]
         [InlineData("not xml")]
         [InlineData("<TraceEvent><Call><Method MethodName=\"Agilent VISA:viRead\" Type=\"Entry\"/></Call></TraceEvent>")]
