@@ -72,6 +72,24 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing.Tests
             Assert.True(this.m_coordinator.AppCloseReady.WaitOne(5000));
         }
 
+        [Fact]
+        public void UnreadableLastMessageLeavesProcessorWaiting()
+        {
+            this.StartMonitoring();
+            AgtTracePipeListener.SynchronizedMessageQueue.Enqueue("not an event");
+            AgtTracePipeListener.QueueNotEmpty.Set();
+            for (int tries = 0; AgtTracePipeListener.SynchronizedMessageQueue.Count > 0 && tries < 50; tries++)
+            {
+                Thread.Sleep(100);
+            }
+            Thread.Sleep(500);
+
+            // Left signalled, it would keep the processor's loop spinning on an empty queue.
+            Assert.False(AgtTracePipeListener.QueueNotEmpty.WaitOne(0));
+            this.m_coordinator.AppExiting();
+            Assert.True(this.m_coordinator.AppCloseReady.WaitOne(5000));
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]

@@ -139,6 +139,22 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
                                     // flags even when no message arrives.
                                     AgtTracePipeListener.QueueNotEmpty.WaitOne(5000, true);
 
+                                    // QueueNotEmpty is reset only once the queue is drained, so
+                                    // remaining items are taken without waiting on the 5 second
+                                    // timeout. It is reset before a message is taken, so neither a
+                                    // message that throws nor a cleared queue leaves it set.
+                                    if (AgtTracePipeListener.SynchronizedMessageQueue.Count == 0)
+                                    if (! AgtTracePipeListener.QueueNotEmpty.SafeWaitHandle.IsInvalid)
+                                    {
+                                    	AgtTracePipeListener.QueueNotEmpty.Reset();
+                                    	// A message queued between the check and the reset
+                                    	// signals again.
+                                    	if (AgtTracePipeListener.SynchronizedMessageQueue.Count > 0)
+                                    	{
+                                    		AgtTracePipeListener.QueueNotEmpty.Set();
+                                    	}
+                                    }
+
                                     if (AgtTracePipeListener.SynchronizedMessageQueue.Count > 0)
                                     {
                                         this.m_msg = (string)AgtTracePipeListener.SynchronizedMessageQueue.Dequeue();
@@ -160,15 +176,6 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
                                         	}
                                         }
 
-                                        // QueueNotEmpty is reset only once the queue is drained,
-                                        // so remaining items are taken without waiting on the 5
-                                        // second timeout.
-                                        if (AgtTracePipeListener.SynchronizedMessageQueue.Count == 0)
-                                        if (! AgtTracePipeListener.QueueNotEmpty.SafeWaitHandle.IsInvalid)
-                                        {
-                                        	AgtTracePipeListener.QueueNotEmpty.Reset();
-                                        }
-                                        
                                         this.m_msg = string.Empty;
                                     }
                                 }
