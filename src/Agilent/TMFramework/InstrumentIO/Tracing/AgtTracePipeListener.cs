@@ -268,6 +268,11 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
                     // and nothing restarts it.
                     break;  //exit the thread upon receiving a non-recoverable error.
                 }
+                // While listening is stopped, what is read is dropped, not queued.
+                if (m_stopListening)
+                {
+                    continue;
+                }
                 //The messages are accumulating in the queue, let IOM
                 //know something is in the Queue.
                 int maxQueueSize = 40000;
