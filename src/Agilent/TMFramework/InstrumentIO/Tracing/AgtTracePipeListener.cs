@@ -261,7 +261,7 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
             while (true)
             {
                 //Blocks... Hangs around until something comes down the pipe.
-                status = AgtTraceHelper.ReadBlock(out readBuffer, (uint)AgtTraceHelper.INFINITE_TIMEOUT);
+                status = AgtTraceHelper.ReadBlock(out readBuffer, AgtTraceHelper.INFINITE_TIMEOUT);
                 if (status != AgtTraceHelper.Status.NoError)
                 {
                     // Any non-NoError status, including Aborted after TraceAbort, ends the thread,

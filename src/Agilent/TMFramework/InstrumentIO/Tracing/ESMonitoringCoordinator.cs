@@ -115,7 +115,7 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
             	
                 // Only the "Agilent VISA" layer starts enabled; rows already present keep their
                 // saved settings.
-                monitorEnabled = (strKeyValuePair.Key == "Agilent VISA") ? true : false;
+                monitorEnabled = (strKeyValuePair.Key == "Agilent VISA");
 
                 OptionSources.SourcesRow aRow = this._settings.Sources.Sources.FindBySource(strKeyValuePair.Key);
                 if( aRow == null)
