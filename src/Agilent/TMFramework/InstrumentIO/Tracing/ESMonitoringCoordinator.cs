@@ -37,7 +37,7 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
         /// </summary>
         private bool _flushWhenStopped = true;
 
-        private VisaSiclUnpacker _unpk;
+        private VisaSiclUnpacker _unpacker;
         private UnpackerCollection _unpackers = new UnpackerCollection();
         private SortedDictionary<string, SupportedLayer> _supportedLayers = new SortedDictionary<string, SupportedLayer>();
         private static DateTime _lastStartTime = System.DateTime.Now;
@@ -63,10 +63,10 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
             _esPipeListeningThread = null;
             _eventProcessingThread = null;
             
-            _unpk = new VisaSiclUnpacker();
+            _unpacker = new VisaSiclUnpacker();
             
-            if(_unpk != null)
-                _unpackers.Add(_unpk);
+            if(_unpacker != null)
+                _unpackers.Add(_unpacker);
         }
 
         /// <summary>
@@ -109,20 +109,20 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
 		{
             SortedDictionary<string, SupportedLayer> supportedLayers = this._unpackers.SupportedLayers;
 
-            foreach( KeyValuePair<string, SupportedLayer> strKeyValuePair in supportedLayers)
+            foreach( KeyValuePair<string, SupportedLayer> layer in supportedLayers)
             {
             	bool monitorEnabled;
             	
                 // Only the "Agilent VISA" layer starts enabled; rows already present keep their
                 // saved settings.
-                monitorEnabled = (strKeyValuePair.Key == "Agilent VISA");
+                monitorEnabled = (layer.Key == "Agilent VISA");
 
-                OptionSources.SourcesRow aRow = this._settings.Sources.Sources.FindBySource(strKeyValuePair.Key);
+                OptionSources.SourcesRow aRow = this._settings.Sources.Sources.FindBySource(layer.Key);
                 if( aRow == null)
                 {
                     this._settings.Sources.Sources.AddSourcesRow(
-                        strKeyValuePair.Key,	//Source
-                        strKeyValuePair.Value.DisplayName,		//DisplayName
+                        layer.Key,	//Source
+                        layer.Value.DisplayName,		//DisplayName
                         monitorEnabled,
                         monitorEnabled,
                         monitorEnabled,
@@ -146,14 +146,14 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
             {
                 if (aRow is OptionSources.SourcesRow)
                 {
-                    OptionSources.SourcesRow anAgLfRow = (OptionSources.SourcesRow)aRow;
-                    bool enabled = anAgLfRow.Monitor;
-                    string strValue = anAgLfRow.DisplayName.ToLower();
+                    OptionSources.SourcesRow sourceRow = (OptionSources.SourcesRow)aRow;
+                    bool enabled = sourceRow.Monitor;
+                    string displayName = sourceRow.DisplayName.ToLower();
 
                     // Matches on the lower-cased display name, so these strings must stay in step
                     // with the display names given in VisaSiclUnpacker; rows with other names
                     // change nothing.
-                    switch (strValue)
+                    switch (displayName)
                     {
                         case "driver, ivi-com":
                             AgtTraceHelper.IviComDriverEnabled = enabled;
@@ -223,7 +223,7 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
         internal void ESMonitoringCoordinatorThreadMain()
         {
             bool exitLoop = false;
-            EventType nEventType;
+            EventType eventType;
             // Order must match EventType, since the WaitAny index is cast straight to it.
             ManualResetEvent[] monitorHandles = new ManualResetEvent[] {  this._startEvent,
                                                                           this._stopEvent,
@@ -235,9 +235,9 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
                 {
                     // Lowest signalled index wins, so a start pending at the same time as a stop
                     // is handled first.
-                    nEventType = (EventType)WaitHandle.WaitAny(monitorHandles, Int32.MaxValue, false);
+                    eventType = (EventType)WaitHandle.WaitAny(monitorHandles, Int32.MaxValue, false);
                    
-                    switch (nEventType)
+                    switch (eventType)
                     {
                             case EventType.StartEvent:
                                 // Flags are cleared before StartTracing so the processor's inner
@@ -295,7 +295,7 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
                                 
 		     	                // Only a user stop halts the listener here; exit and error use
 		     	                // ThreadExit below.
-		     	                if (nEventType == EventType.StopEvent)
+		     	                if (eventType == EventType.StopEvent)
 		                		{
                                 this._pipeListener.StopListening = true;    
    					                if (this.FlushWhenStopped)
@@ -317,8 +317,8 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
                             this._uiEvent.Reset();
 		            		    }
                                 
-                                if ((nEventType == EventType.AppExitEvent) 
-                                    || (nEventType == EventType.ErrorEvent))
+                                if ((eventType == EventType.AppExitEvent) 
+                                    || (eventType == EventType.ErrorEvent))
                                 {
                                     this._eventProcessor.ThreadExit = true;
                                     this._pipeListener.ThreadExit = true;
@@ -384,7 +384,7 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
 
         internal void eventSink_MessageArrived(object source, string esEvent)
         {
-            IMessage message = this._unpk.UnpackEventData(esEvent);
+            IMessage message = this._unpacker.UnpackEventData(esEvent);
 
             // Events the unpacker cannot turn into a message are ignored.
             if ( message == null ) return;

@@ -220,14 +220,14 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
         private bool DoCmdsFilter(string esEvent)
         {
         		bool retVal = true;
-		        			XmlDocument doc2 = new XmlDocument();
-		        			doc2.XmlResolver = null;
+		        			XmlDocument doc = new XmlDocument();
+		        			doc.XmlResolver = null;
 		            	// Parsing happens before the try, so malformed XML throws out of this
 		            	// method and is swallowed by the consumer loop's catch, dropping that
 		            	// message.
-		            	doc2.LoadXml(esEvent);
+		            	doc.LoadXml(esEvent);
 		            	
-		            	XmlNode documentElement = doc2.DocumentElement;
+		            	XmlNode documentElement = doc.DocumentElement;
 		            	XmlNodeList infos = documentElement.LastChild.ChildNodes;
 	        	try
 	            {
@@ -235,11 +235,11 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
 		      			string methodName = documentElement.FirstChild.FirstChild.Attributes.GetNamedItem("MethodName").Value;
 		            	// Limit of 3 keeps any further ':' inside the third token; e.g.
 		            	// "a:b:tulip_docmd" yields tokens "a", "b", "tulip_docmd".
-		            	string[] sArray = methodName.Split(new char[] { ':' }, 3);
+		            	string[] tokens = methodName.Split(new char[] { ':' }, 3);
 		            	
-		            	if (sArray.Length == 3 && (string.Compare(sArray[2], "tulip_docmd") == 0))//contain 3 tokens and end with "tulip_docmd"
+		            	if (tokens.Length == 3 && (string.Compare(tokens[2], "tulip_docmd") == 0))//contain 3 tokens and end with "tulip_docmd"
 		            	{
-		            		if (doc2.DocumentElement.LastChild.ChildNodes.Count > 0)//element exist in Info
+		            		if (doc.DocumentElement.LastChild.ChildNodes.Count > 0)//element exist in Info
 		            		{
 		            			foreach (XmlNode info in infos)
 		            			{
@@ -254,9 +254,9 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
 		            						// The first attribute of the first child holds the
 		            						// numeric code; a non-number throws and the event
 		            						// passes unfiltered.
-		            						DefaultDoCmd dft_cmd = (DefaultDoCmd)int.Parse(cmdAttributeCollection.Item(0).Value);
+		            						DefaultDoCmd doCmd = (DefaultDoCmd)int.Parse(cmdAttributeCollection.Item(0).Value);
 		            					
-		            						switch (dft_cmd)
+		            						switch (doCmd)
 		            						{
 		            							case DefaultDoCmd.VXI_WAIT_NORMOP:
 		            							case DefaultDoCmd.CLEAR:

@@ -64,13 +64,13 @@ namespace Agilent.TMFramework.InstrumentIO.Tracing
             }
 
             string methodName = method.GetAttribute("MethodName");
-            string[] sArray = methodName.Split(new char[] { ':' }, 3);
+            string[] tokens = methodName.Split(new char[] { ':' }, 3);
             string type = method.GetAttribute("Type");
-            if (sArray.Length != 3 || !Enum.IsDefined(typeof(MessageType), type))
+            if (tokens.Length != 3 || !Enum.IsDefined(typeof(MessageType), type))
             {
                 return null;
             }
-            return new VisaSiclMessage(sArray[0], (MessageType)Enum.Parse(typeof(MessageType), type), methodName);
+            return new VisaSiclMessage(tokens[0], (MessageType)Enum.Parse(typeof(MessageType), type), methodName);
         }
     }
 }
